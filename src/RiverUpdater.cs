@@ -34,9 +34,9 @@ static class RiverUpdater
             return 0;
         }
         gameDir = Path.GetFullPath(dir);
-        // A root such as "C:\" keeps its backslash, since "C:" alone means the current directory
+        // A root such as "C:\" keeps its separator, since "C:" alone means the current directory
         // on that drive.
-        if (gameDir.Length > 3) gameDir = gameDir.TrimEnd('\\');
+        if (gameDir.Length > 3) gameDir = gameDir.TrimEnd(Path.DirectorySeparatorChar);
         updateDir = Path.Combine(gameDir, "RIVER_Update");
         logPath = Path.Combine(updateDir, "updater-log.txt");
         Log("시작 · 게임 폴더 " + gameDir + " · 기다릴 게임 pid " + pid);
@@ -126,8 +126,8 @@ static class RiverUpdater
         // the downloads, backups and log.
         if (rel.Length == 0 || Path.IsPathRooted(rel) || rel.Contains(".."))
             throw new UpdateError("이상한 경로: " + rel);
-        string full = Path.GetFullPath(Path.Combine(gameDir, rel.Replace('/', '\\')));
-        // The trailing backslash keeps a sibling like "C:\Game2" from matching "C:\Game".
+        string full = Path.GetFullPath(Path.Combine(gameDir, rel.Replace('/', Path.DirectorySeparatorChar)));
+        // The trailing separator keeps a sibling like "C:\Game2" from matching "C:\Game".
         if (!full.StartsWith(Slash(gameDir), StringComparison.OrdinalIgnoreCase)
             || full.StartsWith(Slash(updateDir), StringComparison.OrdinalIgnoreCase))
             throw new UpdateError("게임 폴더 밖 경로: " + rel);
@@ -136,12 +136,12 @@ static class RiverUpdater
 
     static string Slash(string dir)
     {
-        return dir.EndsWith("\\") ? dir : dir + "\\";
+        return dir.EndsWith(Path.DirectorySeparatorChar.ToString()) ? dir : dir + Path.DirectorySeparatorChar;
     }
 
     static string Under(string root, string rel)
     {
-        return Path.Combine(root, rel.Replace('/', '\\'));
+        return Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar));
     }
 
     static void Apply(Plan plan)

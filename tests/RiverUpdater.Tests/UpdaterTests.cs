@@ -16,4 +16,35 @@ public class UpdaterTests
             Assert.Empty(Directory.GetFileSystemEntries(cwd));
         }
     }
+
+    [Fact]
+    public void UpdateSwapsFilesInAndRestartsTheGame()
+    {
+        var game = new Game();
+        game.Write("data/a.txt", "a 1.1");
+        game.Write("gone.txt", "gone");
+        var exited = System.Diagnostics.Process.Start("true");
+        exited.WaitForExit();
+        string[] putB = game.Put("more/sub/b.txt", "b 1.2").Split('\t');
+        game.Plan("RIVER-UPDATE 1", "version\t1.2", "arg\t-fast", "arg\tlevel2",
+            game.Put("data/a.txt", "a 1.2"), "put\t" + putB[1] + "\t" + putB[2].ToUpperInvariant(),
+            "remove\tgone.txt", "remove\tabsent.txt");
+
+        Assert.Equal(0, game.Run(exited.Id));
+
+        Assert.Equal(new[] { "-fast", "level2" }, game.RiverArgs());
+        Assert.Equal("a 1.2", game.Read("data/a.txt"));
+        Assert.Equal("b 1.2", game.Read("more/sub/b.txt"));
+        Assert.False(game.Exists("gone.txt"));
+        Assert.Equal("a 1.1", game.Read("RIVER_Update/old/data/a.txt"));
+        Assert.Equal("gone", game.Read("RIVER_Update/old/gone.txt"));
+        Assert.Equal("1.2", game.Read("RIVER_Update/done.txt"));
+        Assert.False(Directory.Exists(Path.Combine(game.Update, "new")));
+        string log = game.Log();
+        Assert.Contains("바꿈 data/a.txt", log);
+        Assert.Contains("바꿈 more/sub/b.txt", log);
+        Assert.Contains("뺌 gone.txt", log);
+        Assert.Contains("끝 · v1.2", log);
+        Assert.DoesNotContain("absent", log);
+    }
 }
