@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -295,10 +296,11 @@ static class RiverUpdater
     static string Quote(string arg)
     {
         if (arg.Length > 0 && arg.IndexOfAny(new char[] { ' ', '\t', '"' }) < 0) return arg;
-        // This follows the Windows command-line quoting rules: a backslash before a quote is
-        // doubled and the quote is escaped. Trailing backslashes before the closing quote are not
-        // doubled. An empty argument becomes "".
-        return "\"" + arg.Replace("\\\"", "\\\\\"").Replace("\"", "\\\"") + "\"";
+        // This follows the Windows command-line quoting rules (CommandLineToArgvW): a run of
+        // backslashes before a quote is doubled and the quote is escaped, a run at the end is
+        // doubled before the closing quote, and other backslashes stay. An empty argument becomes "".
+        arg = Regex.Replace(arg, @"(\\*)""", @"$1$1\""");
+        return "\"" + Regex.Replace(arg, @"(\\+)$", "$1$1") + "\"";
     }
 
     static void TryDeleteDir(string dir)

@@ -47,4 +47,17 @@ public class UpdaterTests
         Assert.Contains("끝 · v1.2", log);
         Assert.DoesNotContain("absent", log);
     }
+
+    [Fact]
+    public void RestartArgumentsReachTheGameAsInThePlan()
+    {
+        var game = new Game();
+        string[] args = { "plain", @"C:\My Games\", "say \"hi\"", "" };
+        game.Plan("RIVER-UPDATE 1", "version\t2", "arg\t" + string.Join("\narg\t", args));
+
+        Assert.Equal(0, game.Run());
+
+        Assert.Equal("2", game.Read("RIVER_Update/done.txt"));
+        Assert.Equal(args, game.RiverArgs());
+    }
 }
