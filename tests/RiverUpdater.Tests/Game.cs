@@ -108,7 +108,7 @@ sealed class Game
         return File.ReadAllLines(path);
     }
 
-    public string Log() => File.ReadAllText(Path.Combine(Update, "updater-log.txt"));
+    public string Log() => Read("RIVER_Update/updater-log.txt");
 
     static string Poll(Func<string> probe)
     {
