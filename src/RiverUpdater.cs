@@ -195,8 +195,11 @@ static class RiverUpdater
                 // rollback.
                 if (!File.Exists(dst)) continue;
                 Directory.CreateDirectory(Path.GetDirectoryName(bak));
-                if (File.Exists(bak)) File.Delete(bak);
-                Retry(() => File.Move(dst, bak));
+                // A backup that a put made earlier in this run holds the original, so it is kept and
+                // the put's new file is deleted instead of moved over it.
+                bool putBak = done.Exists(d => string.Equals(d[1], bak, StringComparison.OrdinalIgnoreCase));
+                if (!putBak && File.Exists(bak)) File.Delete(bak);
+                Retry(() => { if (putBak) File.Delete(dst); else File.Move(dst, bak); });
                 done.Add(new string[] { dst, bak, "remove" });
                 Log("뺌 " + rel);
             }

@@ -109,6 +109,19 @@ public class UpdaterTests
         Assert.Equal("a file, not a folder", game.Read("blocker"));
         Assert.StartsWith("파일을 바꾸지 못해서 원래대로 돌렸습니다", game.Read("RIVER_Update/failed.txt"));
         Assert.False(game.Exists("RIVER_Update/done.txt"));
+
+        // A path that is put and then removed gets its original back when a later remove fails.
+        game = new Game();
+        game.Write("data/a.txt", "a 1.1");
+        game.Write("d/y.txt", "y");
+        game.Write("RIVER_Update/old/d", "a file, not a folder");
+        game.Plan("RIVER-UPDATE 1", "version\t2", game.Put("data/a.txt", "a 2"), "remove\tdata/a.txt", "remove\td/y.txt");
+
+        Assert.Equal(0, game.Run());
+
+        Assert.Equal("a 1.1", game.Read("data/a.txt"));
+        Assert.Equal("y", game.Read("d/y.txt"));
+        Assert.StartsWith("파일을 바꾸지 못해서 원래대로 돌렸습니다", game.Read("RIVER_Update/failed.txt"));
     }
 
     [Fact]
