@@ -122,9 +122,9 @@ static class RiverUpdater
 
     static string Inside(string rel)
     {
-        // Relative paths are rejected here, and the resolved path is checked again below. A path
-        // must fall under the game folder and must not fall under the update folder, which holds
-        // the downloads, backups and log.
+        // Empty and rooted paths and paths with ".." are rejected here, and the resolved path is
+        // checked again below. A path must fall under the game folder and must not fall under the
+        // update folder, which holds the downloads, backups and log.
         if (rel.Length == 0 || Path.IsPathRooted(rel) || rel.Contains(".."))
             throw new UpdateError("이상한 경로: " + rel);
         string full = Path.GetFullPath(Path.Combine(gameDir, rel.Replace('/', Path.DirectorySeparatorChar)));
